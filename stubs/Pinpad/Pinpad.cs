@@ -15,6 +15,7 @@ public class Pinpad : IDisposable
     readonly SerialPort Port;
     readonly string Result;
     readonly string[] Links;
+    volatile bool Stopped;
 
     /// <summary>
     /// Tramas y bytes recibidos del host, en orden.
@@ -68,7 +69,7 @@ public class Pinpad : IDisposable
                 }
             }
         }
-        catch (Exception) when (!Port.IsOpen)
+        catch (Exception) when (Stopped)
         {
         }
     }
@@ -107,6 +108,7 @@ public class Pinpad : IDisposable
 
     public void Dispose()
     {
+        Stopped = true;
         Port.Close();
         Socat.Kill();
         Socat.WaitForExit();
