@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using UPT1000_VISANET_PE;
 using Xunit;
 
@@ -8,7 +9,7 @@ public class PinpadTests
     static (bool, int, string) SendSale(int commPort, string result, string frame, out Pinpad pinpad)
     {
         var trxRespData = "";
-        var retCode = 0;
+        var retCode = -1;
         using (pinpad = new Pinpad(commPort, result))
         {
             var upt1000 = new UPT1000 { CommPort = commPort };
@@ -34,28 +35,32 @@ public class PinpadTests
     [Fact]
     public void ApprovedSaleIsAckedAndConfirmed()
     {
-        Assert.Equal((true, 1, "02-56-45-4E-54-41-31-30-30-30-1B-01-00-01-31-03-63"), SendSale(12, "1", Sale, out var pinpad));
+        Assert.Equal((true, 1, "02-56-45-4E-54-41-31-30-30-30-1B-01-00-01-31-03-60"), SendSale(12, "1", Sale, out var pinpad));
         Assert.Equal(new[] { new UPT1000().ConvertHexStringToByteArray(Sale), new byte[] { 0x06 },
             new UPT1000().ConvertHexStringToByteArray("024D4E413031980005DA010001310336") }, pinpad.Received);
+        Assert.Equal((true, 1, "02-56-45-4E-54-41-98-DA-1B-01-00-01-31-03-23"), SendSale(16, "1", "0256454E544198DA0309", out _));
     }
 
     [Fact]
     public void DeclinedSaleIsOnlyAcked()
     {
-        Assert.Equal((true, 0, "02-56-45-4E-54-41-31-30-30-30-1B-01-00-01-30-03-62"), SendSale(13, "0", Sale, out var pinpad));
+        Assert.Equal((true, 0, "02-56-45-4E-54-41-31-30-30-30-1B-01-00-01-30-03-61"), SendSale(13, "0", Sale, out var pinpad));
         Assert.Equal(new[] { new UPT1000().ConvertHexStringToByteArray(Sale), new byte[] { 0x06 } }, pinpad.Received);
     }
 
-    [Fact]
-    public void FrameNakedThreeTimesGivesRetCode99()
+    [Fact(Timeout = 60000)]
+    public async Task FrameNakedOrUnansweredThreeTimesGivesRetCode99()
     {
         Assert.Equal((false, 99, ""), SendSale(14, "1", "0256454E544131303030034B", out var pinpad));
+        Assert.Equal(3, pinpad.Received.Count);
+        Assert.Equal((false, 99, ""), await Task.Run(() => SendSale(17, "off", Sale, out pinpad)));
         Assert.Equal(3, pinpad.Received.Count);
     }
 
     [Fact]
-    public void ResponseWithNoResultSaysSo()
+    public void ResponseWithNoResultOrNoneAtAllSaysSo()
     {
         Assert.Equal((true, 0, "No se ha recibido una respuesta."), SendSale(15, "none", Sale, out _));
+        Assert.Equal((false, 99, ""), SendSale(18, "ack", Sale, out _));
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the Verifone UPT1000 pinpad, not the device: it ACKs a frame whose LRC is right
-// and answers it with its own body and the result tag 1B 01, or NAKs it. socat joins it to the
-// library by a virtual serial cable: the library opens COM<n>, the stand-in PINPAD<n>.
+// and answers it with its own body and the result tag 1B 01, or NAKs it; "off" answers nothing,
+// "ack" only the ACK. socat joins it to the library by a virtual serial cable: the library
+// opens COM<n>, the stand-in PINPAD<n>.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -23,7 +24,7 @@ public class Pinpad : IDisposable
     public readonly ConcurrentQueue<byte[]> Received = new ConcurrentQueue<byte[]>();
 
     /// <summary>
-    /// Crea el cable COMn - PINPADn y atiende en PINPADn con el resultado dado: "1", "0" o "none".
+    /// Crea el cable COMn - PINPADn y atiende en PINPADn con el resultado dado: "1", "0", "none", "ack" u "off".
     /// </summary>
     public Pinpad(int commPort, string result)
     {
@@ -47,6 +48,10 @@ public class Pinpad : IDisposable
             while (true)
             {
                 var frame = Record(ReadFrame());
+                if (Result == "off")
+                {
+                    continue;
+                }
                 if (Lrc(frame) != frame[frame.Length - 1])
                 {
                     Port.Write(new byte[] { 0x15 }, 0, 1);
@@ -58,9 +63,13 @@ public class Pinpad : IDisposable
                 {
                     response.AddRange(new byte[] { 0x1B, 0x01, 0x00, 0x01, (byte)Result[0] });
                 }
-                response.Add(0x03);
-                response.Add(Lrc(response.ToArray()));
+                response.AddRange(new byte[] { 0x03, 0x00 });
+                response[response.Count - 1] = Lrc(response.ToArray());
                 Port.Write(new byte[] { 0x06 }, 0, 1);
+                if (Result == "ack")
+                {
+                    continue;
+                }
                 Port.Write(response.ToArray(), 0, response.Count);
                 Record(new[] { (byte)Port.ReadByte() });
                 if (Result == "1")

@@ -82,6 +82,7 @@ namespace UPT1000_VISANET_PE
             {
                 PinPadPort.Write(b, 0, b.Length);
                 WriteLog("SendSale", "Sale Sent");
+                ReadRetries++;
                 var j = 0;
                 Thread.Sleep(100);
                 while (PinPadPort.BytesToRead == 0 && j <= 100)
@@ -105,7 +106,6 @@ namespace UPT1000_VISANET_PE
                         WriteLog("SendSale", "Response is NOT ACK. Byte value is " + StrToHex(Convert.ToString((char)header), 0));
                         valor = false;
                         bSend = false;
-                        ReadRetries++;
                     }
                 }
             }
@@ -156,6 +156,7 @@ namespace UPT1000_VISANET_PE
                     else
                     {
                         cadenaTrama = "No se ha recibido una respuesta.";
+                        RetCode = 0;
                     }
 
                     if (RetCode == 1)
@@ -166,6 +167,12 @@ namespace UPT1000_VISANET_PE
                     TrxRespData = cadenaTrama;
                     Thread.Sleep(1000);
                     WriteLog("SendSale", "Entire response to return is: " + TrxRespData);
+                }
+                else
+                {
+                    RetCode = 99;
+                    TrxRespData = "";
+                    valor = false;
                 }
                 return valor;
             }
@@ -178,6 +185,7 @@ namespace UPT1000_VISANET_PE
             PinPadPort.Parity = Parity.None;
             PinPadPort.DataBits = 8;
             PinPadPort.StopBits = StopBits.One;
+            PinPadPort.Encoding = Encoding.GetEncoding("ISO-8859-1");
 
             try
             {
@@ -192,7 +200,7 @@ namespace UPT1000_VISANET_PE
 
         private String StrToHex(String Data, int way)
         {
-            var EncodedDatax = System.BitConverter.ToString(System.Text.Encoding.Default.GetBytes(Data));
+            var EncodedDatax = System.BitConverter.ToString(System.Text.Encoding.GetEncoding("ISO-8859-1").GetBytes(Data));
             string EncodedData;
             if (way == 1)
                 EncodedData = EncodedDatax.Replace("-", " ") ?? "";
