@@ -200,7 +200,7 @@ namespace UPT1000_VISANET_PE
 
         private String StrToHex(String Data, int way)
         {
-            var EncodedDatax = System.BitConverter.ToString(System.Text.Encoding.GetEncoding("ISO-8859-1").GetBytes(Data));
+            var EncodedDatax = System.BitConverter.ToString(PinPadPort.Encoding.GetBytes(Data));
             string EncodedData;
             if (way == 1)
                 EncodedData = EncodedDatax.Replace("-", " ") ?? "";
