@@ -59,11 +59,11 @@ namespace UPT1000_VISANET_PE
 
         ///<summary>
         ///Envía la solicitud de venta al PinPad y almacena la trama de respuesta de la transacción.
-        ///<param name="iamount_">Monto de la venta</param>
+        ///<param name="frameHex">Trama de la solicitud de venta, en hexadecimal</param>
         ///<param name="TrxRespData">Resultado de la transacción.</param>
         ///<param name="RetCode">Código de la transacción realizada. El código 0 es error, Código 1 es aprobado.</param>
         ///<returns>True si tuvo éxito, False en otro caso</returns>
-        public Boolean SendSale(string iamount_, ref string TrxRespData, ref int RetCode)
+        public Boolean SendSale(string frameHex, ref string TrxRespData, ref int RetCode)
         {
             Boolean valor = false;
             if (PinPadPort.BytesToRead != 0)
@@ -72,15 +72,15 @@ namespace UPT1000_VISANET_PE
                 WriteLog("SendSale", "Pending Data read from Pinpad: " + StrToHex(PinPadPort.ReadExisting(), 1));
             }
             WriteLog("SendSale", "Sending Sale");
-            var b = ConvertHexStringToByteArray(iamount_);
+            var frame = ConvertHexStringToByteArray(frameHex);
             PinPadPort.DiscardInBuffer();
             PinPadPort.DiscardOutBuffer();
-            WriteLog("SendSale", "Hexa Data to send is: " + Regex.Replace(iamount_, ".{2}", "$0 "));
+            WriteLog("SendSale", "Hexa Data to send is: " + Regex.Replace(frameHex, ".{2}", "$0 "));
             var ReadRetries = 0;
             var bSend = false;
             while (!bSend && ReadRetries < 3)
             {
-                PinPadPort.Write(b, 0, b.Length);
+                PinPadPort.Write(frame, 0, frame.Length);
                 WriteLog("SendSale", "Sale Sent");
                 ReadRetries++;
                 var j = 0;
