@@ -200,12 +200,12 @@ namespace UPT1000_VISANET_PE
 
         private String StrToHex(String Data, int way)
         {
-            var EncodedDatax = System.BitConverter.ToString(PinPadPort.Encoding.GetBytes(Data));
+            var dashedHex = BitConverter.ToString(PinPadPort.Encoding.GetBytes(Data));
             string EncodedData;
             if (way == 1)
-                EncodedData = EncodedDatax.Replace("-", " ") ?? "";
+                EncodedData = dashedHex.Replace("-", " ");
             else
-                EncodedData = EncodedDatax.Replace("-", " ") ?? "";
+                EncodedData = dashedHex.Replace("-", " ");
 
             return EncodedData;
         }
